@@ -46,6 +46,22 @@ namespace DossieUpdate.Tests
         }
 
         [Fact]
+        public void FalhaNaCopiaInterrompeAtualizacao()
+        {
+            string instalacao = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string update = Path.Combine(instalacao, "Update");
+            Directory.CreateDirectory(update);
+            File.WriteAllText(Path.Combine(update, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(update, "app.sh"), "");
+            Process.Start("ln", "-s /dev/full " + Path.Combine(instalacao, "a.txt")).WaitForExit(); // disco cheio
+
+            Assert.Throws<TargetInvocationException>(() => Chama("Main", new object[] { new[] { update, instalacao + "/", "app.sh" } }));
+            string log = File.ReadAllText(Path.Combine(instalacao, "update.log"));
+            Assert.Contains("Erro: ", log);
+            Assert.DoesNotContain("Executando aplicação", log);
+        }
+
+        [Fact]
         public void ComparaVersoesExecutaveis()
         {
             string teste = typeof(ProgramTests).Assembly.Location;

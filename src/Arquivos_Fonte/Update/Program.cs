@@ -67,9 +67,9 @@ namespace DossieUpdate
                 }
                 catch (System.IO.IOException e)
                 {
+                    logger.Log("Erro: " + e.Message);
                     if (e.Message.Contains("outro processo"))
                     {
-                        logger.Log("Erro: " + e.Message);
                         logger.Log("Aguardando 3 segundos para tentar copiar novamente...");
                         Thread.Sleep(3000);
                         if (Path.GetFileName(file).ToUpper() != "DOSSIEUPDATE.EXE" & Path.GetFileName(file).ToUpper() != "THUMBS.DB" & Path.GetFileName(file).ToUpper() != "INFO")
@@ -78,6 +78,8 @@ namespace DossieUpdate
                             logger.Log("Copiando arquivo " + file + " para " + Path.Combine(targetDir, Path.GetFileName(file)) + "...");
                         }
                     }
+                    else
+                        throw;
                 }
             }
             foreach (string directory in Directory.GetDirectories(sourceDir))
