@@ -37,14 +37,14 @@ namespace DossieUpdate
                 // chamar o executável.
                 logger.Log("Executando aplicação " + args[2] + "...");
                 Directory.SetCurrentDirectory(targetDir);
-                Process P = new Process();
+                Process processo = new Process();
 
-                P.StartInfo.WorkingDirectory = targetDir;
-                P.StartInfo.Arguments = argumentos;
-                P.StartInfo.FileName = executavel;
-                P.StartInfo.CreateNoWindow = true;
+                processo.StartInfo.WorkingDirectory = targetDir;
+                processo.StartInfo.Arguments = argumentos;
+                processo.StartInfo.FileName = executavel;
+                processo.StartInfo.CreateNoWindow = true;
 
-                P.Start();
+                processo.Start();
 
                 logger.Log("Fim da cópia!");
             }
